@@ -46,9 +46,8 @@ namespace Subassembly
             }
             else
             {
-                // The proxy exists but there is no template to compare against. The constructor
-                // returns here before InitializeMethods, so no proxy is loaded.
-                return;
+                // The proxy exists but there is no template to compare against, so the existing
+                // proxy is kept and loaded as it is.
             }
 
             if (needsCompile)
@@ -88,8 +87,8 @@ namespace Subassembly
             try
             {
                 Assembly proxyAssembly = Assembly.LoadFrom(dllFile);
-                // Passing true makes a missing type throw, so control jumps to the catch block.
-                // When any step fails, the fields set after the failing one stay null.
+                // Passing true makes a missing type throw, so control jumps to the catch block,
+                // which rethrows the failure with the proxy's path.
                 Type proxyType = proxyAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.Mutterbodenabtrag_V2021", true);
                 _DrawMethod = proxyType.GetMethod("Draw");
                 _GetLogicalNamesMethod = proxyType.GetMethod("GetLogicalNames");
@@ -97,8 +96,9 @@ namespace Subassembly
                 _GetOutputParametersMethod = proxyType.GetMethod("GetOutputParameters");
                 _subassemblyProxy = Activator.CreateInstance(proxyType);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new ApplicationException("Failed to load proxy assembly " + dllFile + "!", ex);
             }
         }
 

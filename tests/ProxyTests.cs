@@ -90,7 +90,7 @@ namespace Subassembly.Tests
         }
 
         [Fact]
-        public void MissingTemplateFailsAndProxyWithoutTemplateLoadsNothing()
+        public void MissingTemplateFailsAndProxyWithoutTemplateIsLoaded()
         {
             string output;
             Assert.NotEqual(0, Run(out output));
@@ -100,8 +100,8 @@ namespace Subassembly.Tests
             CopyTemplate();
             Assert.Equal(0, Run(out output));
             File.Delete(_template);
-            Assert.NotEqual(0, Run(out output));
-            Assert.DoesNotContain(Names, output);
+            Assert.Equal(0, Run(out output));
+            Assert.Contains("Draw" + Names, output);
         }
 
         [Fact]
